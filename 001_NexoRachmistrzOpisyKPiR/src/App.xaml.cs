@@ -38,7 +38,7 @@ namespace NexoRachmistrzOpisyKPiR
 
             // ekran powitalny na czas przygotowania okna glownego
             LoadingWindow okno = new LoadingWindow();
-            okno.textBlockWersja.Text = "Wersja: " + UstawieniaGlobalne.WersjaAplikacji;
+            okno.textBlockWersja.Text = "Wersja: " + UstawieniaGlobalne.Wersja;
             okno.Show();
             okno.Refresh();
 
@@ -80,7 +80,7 @@ namespace NexoRachmistrzOpisyKPiR
                 Directory.CreateDirectory(UstawieniaGlobalne.SciezkaLogow);
                 File.AppendAllText(
                     Path.Combine(UstawieniaGlobalne.SciezkaLogow, "awarie.txt"),
-                    $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Nieobsłużony błąd ({zrodlo}), wersja {UstawieniaGlobalne.WersjaAplikacji}:{Environment.NewLine}{ex}{Environment.NewLine}{Environment.NewLine}",
+                    $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Nieobsłużony błąd ({zrodlo}), wersja {UstawieniaGlobalne.Wersja}:{Environment.NewLine}{ex}{Environment.NewLine}{Environment.NewLine}",
                     new UTF8Encoding(true));
             }
             catch

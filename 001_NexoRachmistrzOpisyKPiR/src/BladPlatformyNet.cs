@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.RegularExpressions;
 
 namespace NexoRachmistrzOpisyKPiR
@@ -20,7 +21,7 @@ namespace NexoRachmistrzOpisyKPiR
                 return null;
             return "Nie można uruchomić współpracy z nexo.\n\n" +
                    "Biblioteki wybranego podmiotu nexo działają na platformie .NET " +
-                   wymagana.ToString() + ", a ta wersja programu (" + UstawieniaGlobalne.WersjaAplikacji +
+                   wymagana.ToString() + ", a ta wersja programu (" + UstawieniaGlobalne.Wersja +
                    ") działa na .NET " + Environment.Version.Major.ToString() + ". " +
                    "Tak dzieje się po aktualizacji nexo do wydania opartego na nowszej platformie.\n\n" +
                    "Ponowne dostosowanie do wersji podmiotu ani uruchomienie jako administrator " +

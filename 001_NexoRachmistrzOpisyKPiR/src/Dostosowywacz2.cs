@@ -34,6 +34,7 @@ namespace NexoRachmistrzOpisyKPiR
             try
             {
                 PomijajBledyLista = ListaDostosowywacza.PobierzListePomijajBlad();
+                NieUsuwajLista = ListaDostosowywacza.PobierzListe(nazwaAplikacji);
                 NazwaPodmiotu = nazwaPodmiotu;
                 serverConnBuilder.DataSource = connSerwer;
 
@@ -365,6 +366,10 @@ namespace NexoRachmistrzOpisyKPiR
                     string fileName = Path.GetFileName(outPath);
 
                     if (fileName.Length == 0)
+                        continue;
+
+                    // pliki samego programu nie sa nadpisywane plikami z pakietow nexo
+                    if (NieUsuwajLista != null && NieUsuwajLista.Contains(fileName, StringComparer.OrdinalIgnoreCase))
                         continue;
 
                     if (!outPath.StartsWith(katalogBazowy, StringComparison.OrdinalIgnoreCase))

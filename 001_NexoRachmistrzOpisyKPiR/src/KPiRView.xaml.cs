@@ -398,7 +398,7 @@ namespace NexoRachmistrzOpisyKPiR
         /// Włącza/wyłącza stan pracy: blokuje pobieranie listy i wszystkie akcje modyfikujące,
         /// przycisk aktywny przełącza się w anulowanie.
         /// </summary>
-        private void UstawStanOperacji(bool trwa, Button przycisk, string tekstAnuluj, string tekstNormalny = null)
+        private void UstawStanOperacji(bool trwa, Button przycisk, string tekstAnuluj = null, string tekstNormalny = null)
         {
             // While work runs, every action button is disabled except the one that started it,
             // which now acts as cancel.
@@ -1010,7 +1010,7 @@ namespace NexoRachmistrzOpisyKPiR
             log.Loguj((kwotowa ? "OPERACJA KWOTOWA: " : "") +
                       $"{nazwaOperacji} — {opisParametrow}; wpisów: {wybrane.Count}; podmiot: {NazwaPodmiotu}; " +
                       $"operator: {DanePolaczeniaZeStartu.LoginNexo}; profil: {UIManager.Ustawienia.Aktywny.NazwaProfilu}" +
-                      (demo ? "; DEMO" : ""), ERodzajInfo.Info);
+                      (demo ? "; DEMO" : ""), ERodzajInfo.Zwykly);
 
             var liczniki = await WykonajOperacjeAsync(przycisk, nazwaOperacji, wybrane, operacja);
 

@@ -541,7 +541,7 @@ namespace NexoRachmistrzOpisyKPiR
                 // detail.
                 bool niezalogowanyNaDokumentacje = lic.WaznaDo >= lic.DataDzis;
                 UstawEtykietyLicencji(niezalogowanyNaDokumentacje ? "Błędny klucz licencyjny" : "Błąd licencji", "", UstawieniaGlobalne.KolorBledu);
-                UstawDemo(niezalogowanyNaDokumentacje ? EPowodDemo.BladKlucza : EPowodDemo.WielokrotneSprobyZlegoKlucza, niezalogowanyNaDokumentacje ? "" : lic.WaznaDo.ToString(FormatDatyLicencji));
+                UstawDemo(niezalogowanyNaDokumentacje ? EPowodDemo.BlednyKlucz : EPowodDemo.WielokrotneSprobyZlegoKlucza, niezalogowanyNaDokumentacje ? "" : lic.WaznaDo.ToString(FormatDatyLicencji));
                 return;
             }
 
@@ -673,7 +673,7 @@ namespace NexoRachmistrzOpisyKPiR
 
                     // If either version fails to parse, no newer version is reported and the value
                     // is shown in the success colour.
-                    bool nowszaDostepna = Version.TryParse(UstawieniaGlobalne.WersjaProgramu, out Version w1) && Version.TryParse(info[0], out Version w2) && w2 > w1;
+                    bool nowszaDostepna = Version.TryParse(UstawieniaGlobalne.Wersja, out Version w1) && Version.TryParse(info[0], out Version w2) && w2 > w1;
                     textBoxWersjaNajnowszaWartosc.Foreground = nowszaDostepna ? UstawieniaGlobalne.KolorBledu : UstawieniaGlobalne.KolorSukces;
 
                     string info1 = (info.Length > 1) ? info[1]?.Trim() : "";
@@ -1025,7 +1025,7 @@ namespace NexoRachmistrzOpisyKPiR
             if (UstawieniaGlobalne.Demo && klik)
             {
                 MessageBox.Show("Program działa w wersji demonstracyjnej.\n\n" +
-                    $"Każda operacja masowa obejmie najwyżej {UstawieniaGlobalne.MaksWpisowOperacjiDemo} pierwszych zaznaczonych wpisów.\n\n" +
+                    $"Każda operacja masowa obejmie najwyżej {UstawieniaGlobalne.LimitWpisowDemo} pierwszych zaznaczonych wpisów.\n\n" +
                     "Powód: " + UstawieniaGlobalne.OpisPowoduDemo() + "\n\nJeśli chcesz skorzystać z pełnej funkcjonalności, zakup licencję (sekcja 3. Licencja).",
                     "Wersja demo", MessageBoxButton.OK, MessageBoxImage.Information);
             }

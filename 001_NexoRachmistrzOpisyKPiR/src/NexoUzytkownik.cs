@@ -1,5 +1,3 @@
-using ApiNexoDodatki2;
-
 using QuabeLia;
 
 using Microsoft.Data.SqlClient;

@@ -18,7 +18,7 @@ namespace NexoRachmistrzOpisyKPiR
     {
         public static readonly DependencyProperty PoleProperty = DependencyProperty.Register(
             nameof(Pole), typeof(EPoleTekstoweKPiR), typeof(PanelZmianyTekstu),
-            new PropertyMetadata(EPoleTekstoweKPiR.OpisKPiR));
+            new PropertyMetadata(EPoleTekstoweKPiR.Opis));
 
         public EPoleTekstoweKPiR Pole
         {
@@ -67,7 +67,7 @@ namespace NexoRachmistrzOpisyKPiR
         {
             // Pole is read at Loaded, so its value must be set before the control loads; changing
             // it later does not relabel the panel.
-            bool jestOpis = Pole == EPoleTekstoweKPiR.OpisKPiR;
+            bool jestOpis = Pole == EPoleTekstoweKPiR.Opis;
             String pole = jestOpis ? "opis" : "uwagi";
             String polu = jestOpis ? "opisie" : "uwagach";
             lblNaglowek.Text = $"Zaznacz wpisy w tabeli powyżej, aby masowo zmienić ich {pole}";
@@ -160,7 +160,7 @@ namespace NexoRachmistrzOpisyKPiR
             panelSzukany.Visibility = jestZamien ? Visibility.Visible : Visibility.Collapsed;
             lblNowaWartosc.Text = jestZamien ? "3. Nowy tekst (zamiennik)" :
                 jestZUwag ? "3. Nowy opis (pobierany z uwag wpisu)" :
-                (Pole == EPoleTekstoweKPiR.OpisKPiR ? "3. Nowy opis / tekst" : "3. Nowe uwagi / tekst");
+                (Pole == EPoleTekstoweKPiR.Opis ? "3. Nowy opis / tekst" : "3. Nowe uwagi / tekst");
             // „Pobierz z uwag" nie używa ustawianej wartości ani wstawianych znaczników
             tbNowyTekst.IsEnabled = !jestZUwag;
             cbNowyTekstSlownik.IsEnabled = !jestZUwag;
@@ -386,7 +386,7 @@ namespace NexoRachmistrzOpisyKPiR
         {
             if (p.Operacja == EParametryZmianOpisuOperacja.Zamien && String.IsNullOrEmpty(p.SzukanyTekst))
                 return "Wpisz szukany tekst, który ma zostać zastąpiony.";
-            if (p.Operacja == EParametryZmianOpisuOperacja.Ustaw && String.IsNullOrWhiteSpace(p.UstawWartosc) &&
+            if (p.Operacja == EParametryZmianOpisuOperacja.UstawWartosc && String.IsNullOrWhiteSpace(p.UstawWartosc) &&
                 MessageBox.Show("Nowy tekst jest pusty — pole zostanie wyczyszczone we wszystkich zaznaczonych wpisach. Czy na pewno?",
                     "Pusty tekst", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 return ""; // puste = anulowano, bez komunikatu

@@ -28,7 +28,7 @@ namespace NexoRachmistrzOpisyKPiR
             _sciezkaPliku = Path.Combine(katalogLogow, $"{prefiks}_{DateTime.Now:yyyy-MM-dd}.txt");
         }
 
-        public void Loguj(string wiadomosc, ERodzajInfo rodzaj = ERodzajInfo.Informacja)
+        public void Loguj(string wiadomosc, ERodzajInfo rodzaj = ERodzajInfo.Zwykly)
         {
             string linia = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] [{Etykieta(rodzaj)}] {wiadomosc}";
             lock (_lock)
@@ -69,7 +69,7 @@ namespace NexoRachmistrzOpisyKPiR
                 case ERodzajInfo.Blad: return "BŁĄD";
                 case ERodzajInfo.Ostrzezenie: return "OSTRZ";
                 case ERodzajInfo.Sukces: return "OK";
-                case ERodzajInfo.Nagłówek: return "----";
+                case ERodzajInfo.Naglowek: return "----";
                 default: return "INFO";
             }
         }

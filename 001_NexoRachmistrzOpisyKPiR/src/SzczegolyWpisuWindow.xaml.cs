@@ -24,7 +24,7 @@ namespace NexoRachmistrzOpisyKPiR
         private void WypelnijDaneOgolne(WpisKPiR wpis)
         {
             txtTypWpisu.Text = wpis.TypOpis;
-            txtTypWpisu.Foreground = wpis.Typ == EWpisKPiRType.Przychód ? Brushes.DarkGreen : Brushes.DarkRed;
+            txtTypWpisu.Foreground = wpis.Typ == EWpisKPiRType.Przychod ? Brushes.DarkGreen : Brushes.DarkRed;
 
             txtDowod.Text = LubKreska(wpis.NumerDokumentu);
             txtDataZapisu.Text = wpis.DataZapisu.ToString("dd.MM.yyyy");

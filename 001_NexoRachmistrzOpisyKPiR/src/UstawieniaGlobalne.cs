@@ -258,4 +258,18 @@ namespace NexoRachmistrzOpisyKPiR
       });
     }
   }
+
+  /// <summary>Przyczyna pracy w trybie demo (albo jej brak - Licencjonowany).</summary>
+  public enum EPowodDemo
+  {
+    BrakKluczaLubNip,
+    BladPobrania,
+    BlednyKlucz,
+    Zablokowana,
+    Wygasla,
+    BrakLicencji,
+    NiezgodnyNip,
+    Licencjonowany,
+    WielokrotneSprobyZlegoKlucza
+  }
 }

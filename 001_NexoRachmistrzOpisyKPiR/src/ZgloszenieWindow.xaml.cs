@@ -69,4 +69,11 @@ namespace NexoRachmistrzOpisyKPiR
             }
         }
     }
+
+    /// <summary>Rodzaj zgłoszenia wysyłanego z okna <see cref="ZgloszenieWindow"/>.</summary>
+    public enum ERodzajZgloszenia
+    {
+        Blad,
+        Sugestia
+    }
 }

@@ -10,6 +10,8 @@ public enum ERodzajInfo : int
     Sukces = 2,
     Naglowek = 3,
     Zwykly = 4,
+    Uruchomienie = 5,
+    Debug = 6,
 }
 
 /// <summary>
@@ -17,6 +19,6 @@ public enum ERodzajInfo : int
 /// </summary>
 public enum EWpisKPiRType
 {
-    Przychody = 1,
-    Koszty = 2
+    Przychod = 1,
+    Koszt = 2
 }

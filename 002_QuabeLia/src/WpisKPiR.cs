@@ -12,9 +12,9 @@ namespace QuabeLia
         // Typ: przychody lub koszty
         public EWpisKPiRType Typ { get; set; }
         /// <summary>
-        /// Every type other than Przychody is shown as a cost.
+        /// Every type other than Przychod is shown as a cost.
         /// </summary>
-        public string TypOpis => Typ == EWpisKPiRType.Przychody ? "Przychód" : "Koszt";
+        public string TypOpis => Typ == EWpisKPiRType.Przychod ? "Przychód" : "Koszt";
 
         // Właściwości danych
         public int Id { get; set; }
@@ -65,7 +65,7 @@ namespace QuabeLia
         public string Pole19 { get; set; }
 
         // Obliczana właściwość KwotaRazem
-        public decimal KwotaRazem => Typ == EWpisKPiRType.Przychody
+        public decimal KwotaRazem => Typ == EWpisKPiRType.Przychod
             ? Pole11
             : (Pole12 + Pole13 + Pole16);
 

@@ -1,7 +1,7 @@
 // ZASTĘPNIK (stand-in) klienta licencji, aktualizacji i zgłoszeń producenta - nie jest to
 // biblioteka producenta. Serwer licencji zawsze odmawia (program pracuje w trybie demo),
-// serwer aktualizacji nie zna nowszej wersji, a zgłoszenia i logi zapisywane są do plików
-// w katalogu klienta.
+// serwer aktualizacji odpowiada z pliku Wersje\<symbol>.txt w katalogu klienta, a zgłoszenia
+// i logi zapisywane są do plików w katalogu klienta.
 namespace ApiNexoDodatki
 {
     /// <summary>Dane programu przekazywane do serwera licencji i w zgłoszeniach.</summary>
@@ -36,8 +36,13 @@ namespace ApiNexoDodatki
 
         private static Licencja BrakLicencji() => new Licencja { DataDzis = DateTime.Today };
 
-        /// <summary>Brak danych o wersjach - żadna nowsza wersja nie jest zgłaszana.</summary>
-        public string[] PobierzInfoWersji(string symbol) => Array.Empty<string>();
+        /// <summary>Odpowiedź z pliku Wersje\&lt;symbol&gt;.txt w katalogu klienta, linia na element
+        /// (najnowsza wersja, komunikat); bez pliku pusta tablica - brak informacji.</summary>
+        public string[] PobierzInfoWersji(string symbol)
+        {
+            string plik = Path.Combine(katalog, "Wersje", symbol + ".txt");
+            return File.Exists(plik) ? File.ReadAllLines(plik) : Array.Empty<string>();
+        }
 
         public bool WyslijLog(string symbol, string nip, string wersja, string opis, string zrodlo, string tresc)
             => Zapisz("log", ("Symbol", symbol), ("NIP", nip), ("Wersja", wersja), ("Opis", opis), ("Źródło", zrodlo), ("Treść", tresc));

@@ -33,6 +33,8 @@ namespace NexoRachmistrzOpisyKPiR
         {
             try
             {
+                BladDostosowywania = "";
+                BledyPobierania = "";
                 PomijajBledyLista = ListaDostosowywacza.PobierzListePomijajBlad();
                 NieUsuwajLista = ListaDostosowywacza.PobierzListe(nazwaAplikacji);
                 NazwaPodmiotu = nazwaPodmiotu;
@@ -119,7 +121,7 @@ namespace NexoRachmistrzOpisyKPiR
                     }
                 }
             }
-            return returnManifest;
+            return returnManifest ?? throw new Exception("Podmiot nie ma wpisu w tabeli zainstalowanych produktów (InsLauncher.InstalledProducts)");
         }
 
         private static void PobierzPakiety(DeploymentManifestXML manifest)
@@ -266,8 +268,8 @@ namespace NexoRachmistrzOpisyKPiR
         // rozpakowywane w kolejnosci VersionRevision.
         private static void PobierzBinarkiPodmiotu(string pathModulu)
         {
-            // bledy rozpakowania sa zbierane; blad polaczenia lub odczytu jest zglaszany
-            // tylko wtedy, gdy wczesniej nie udalo sie rozpakowac ktoregos pakietu
+            // bledy rozpakowania sa zbierane i zglaszane po odczycie wszystkich pakietow;
+            // blad polaczenia lub odczytu jest zglaszany razem z nimi
             string komunikatAwaryjny = "";
             try
             {
@@ -333,10 +335,7 @@ namespace NexoRachmistrzOpisyKPiR
                         sqlConn.Close();
                     }
                 }
-                if (!string.IsNullOrWhiteSpace(komunikatAwaryjny))
-                {
-                    throw new Exception("Błąd pobierania pakietu\n\n" + ex.Message);
-                }
+                throw new Exception("Błąd pobierania pakietu\n\n" + ex.Message + komunikatAwaryjny);
             }
             finally
             {
@@ -346,6 +345,10 @@ namespace NexoRachmistrzOpisyKPiR
                         sqlConn.Close();
                     }
                 }
+            }
+            if (!string.IsNullOrWhiteSpace(komunikatAwaryjny))
+            {
+                throw new Exception("Błąd pobierania pakietu" + komunikatAwaryjny);
             }
         }
 

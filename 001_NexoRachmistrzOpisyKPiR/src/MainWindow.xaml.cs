@@ -221,7 +221,8 @@ namespace NexoRachmistrzOpisyKPiR
                     // The target version is taken from the label text, so it is the version read
                     // for the currently selected entity.
                     Dostosowywacz2.PorzadanaWersja = labelWersjaWybranegoPodmiotu.Content?.ToString();
-                    // The handler is added on every run and never removed here.
+                    // The handler is removed first, so a repeated run keeps a single subscription.
+                    Dostosowywacz2.OnPostepPrac -= Dostosowywanie_OnPostepPrac;
                     Dostosowywacz2.OnPostepPrac += Dostosowywanie_OnPostepPrac;
 
                     // Connection data is copied into a static holder because the background worker
@@ -270,15 +271,22 @@ namespace NexoRachmistrzOpisyKPiR
             {
                 Dostosowywacz2.Dostosuj(Process.GetCurrentProcess().ProcessName, DanePolaczeniaZeStartu.Baza, DanePolaczeniaZeStartu.Serwer, DanePolaczeniaZeStartu.BazaUser, DanePolaczeniaZeStartu.BazaPassword, DanePolaczeniaZeStartu.Autentykacja);
 
-                // An adaptation error is sent to the remote log from the worker thread; every
-                // exception is swallowed because DoWork has no UI to report to.
+                // An adaptation error is sent to the remote log from the worker thread; DoWork has
+                // no UI, so an exception is kept as the adaptation error (unless one is already
+                // set, e.g. when only the log send failed) for the completion handler to show.
                 if (Dostosowywacz2.BladDostosowywania != "")
                 {
                     DaneProgramu dane = UstawieniaGlobalne.Pobierz_DaneDodatku();
                     UstawieniaGlobalne.ApiZenrilor.WyslijLog(dane.Symbol, UIManager.Ustawienia.Aktywny?.Licencja_NIP, dane.Wersja, "", "dostosowywacz", Dostosowywacz2.BladDostosowywania);
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                if (Dostosowywacz2.BladDostosowywania == "")
+                {
+                    Dostosowywacz2.BladDostosowywania = ex.Message;
+                }
+            }
         }
 
         private void BgDostosowywania_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)

@@ -26,7 +26,7 @@ public static class Rozszerzenia
             DopiszBledy(builder, item);
         }
 
-        return builder.ToString();
+        return builder.ToString().TrimEnd();
     }
 
     private static void DopiszBledy(StringBuilder sb, IBusinessObject? obiektBiznesowy)
@@ -41,16 +41,15 @@ public static class Rozszerzenia
             foreach (var error in encjaZBledami.Errors)
             {
                 sb.Append(error.ToString());
-                // No separator is appended between entries, so consecutive messages run together
-                // in the output.
-                sb.Append(" na encjach:" + encjaZBledami.GetType().Name);
+                // Each message ends its own line, so consecutive messages stay apart.
+                sb.AppendLine(" na encjach:" + encjaZBledami.GetType().Name);
             }
 
             foreach (var bladNaPolach in encjaZBledami.MemberErrors)
             {
                 sb.Append(bladNaPolach.Key.ToString());
                 sb.Append("\nNa polach: ");
-                sb.Append(string.Join(
+                sb.AppendLine(string.Join(
                     ", ",
                     bladNaPolach.Select(b => encjaZBledami.GetType().Name + ": " + b)));
             }

@@ -220,10 +220,10 @@ namespace NexoRachmistrzOpisyKPiR
                     UI_ZmienStan(false);
                     // The target version is taken from the label text, so it is the version read
                     // for the currently selected entity.
-                    Dostosowywacz2.PorzadanaWersja = labelWersjaWybranegoPodmiotu.Content?.ToString();
+                    Dostosowywacz.PorzadanaWersja = labelWersjaWybranegoPodmiotu.Content?.ToString();
                     // The handler is removed first, so a repeated run keeps a single subscription.
-                    Dostosowywacz2.OnPostepPrac -= Dostosowywanie_OnPostepPrac;
-                    Dostosowywacz2.OnPostepPrac += Dostosowywanie_OnPostepPrac;
+                    Dostosowywacz.OnPostepPrac -= Dostosowywanie_OnPostepPrac;
+                    Dostosowywacz.OnPostepPrac += Dostosowywanie_OnPostepPrac;
 
                     // Connection data is copied into a static holder because the background worker
                     // must not read WPF controls from its own thread.
@@ -269,22 +269,22 @@ namespace NexoRachmistrzOpisyKPiR
         {
             try
             {
-                Dostosowywacz2.Dostosuj(Process.GetCurrentProcess().ProcessName, DanePolaczeniaZeStartu.Baza, DanePolaczeniaZeStartu.Serwer, DanePolaczeniaZeStartu.BazaUser, DanePolaczeniaZeStartu.BazaPassword, DanePolaczeniaZeStartu.Autentykacja);
+                Dostosowywacz.Dostosuj(Process.GetCurrentProcess().ProcessName, DanePolaczeniaZeStartu.Baza, DanePolaczeniaZeStartu.Serwer, DanePolaczeniaZeStartu.BazaUser, DanePolaczeniaZeStartu.BazaPassword, DanePolaczeniaZeStartu.Autentykacja);
 
                 // An adaptation error is sent to the remote log from the worker thread; DoWork has
                 // no UI, so an exception is kept as the adaptation error (unless one is already
                 // set, e.g. when only the log send failed) for the completion handler to show.
-                if (Dostosowywacz2.BladDostosowywania != "")
+                if (Dostosowywacz.BladDostosowywania != "")
                 {
                     DaneProgramu dane = UstawieniaGlobalne.Pobierz_DaneDodatku();
-                    UstawieniaGlobalne.ApiZenrilor.WyslijLog(dane.Symbol, UIManager.Ustawienia.Aktywny?.Licencja_NIP, dane.Wersja, "", "dostosowywacz", Dostosowywacz2.BladDostosowywania);
+                    UstawieniaGlobalne.ApiZenrilor.WyslijLog(dane.Symbol, UIManager.Ustawienia.Aktywny?.Licencja_NIP, dane.Wersja, "", "dostosowywacz", Dostosowywacz.BladDostosowywania);
                 }
             }
             catch (Exception ex)
             {
-                if (Dostosowywacz2.BladDostosowywania == "")
+                if (Dostosowywacz.BladDostosowywania == "")
                 {
-                    Dostosowywacz2.BladDostosowywania = ex.Message;
+                    Dostosowywacz.BladDostosowywania = ex.Message;
                 }
             }
         }
@@ -297,19 +297,19 @@ namespace NexoRachmistrzOpisyKPiR
             ZapiszFlageDostosowania(true);
             try
             {
-                string bledyPobierania = Dostosowywacz2.BledyPobierania;
+                string bledyPobierania = Dostosowywacz.BledyPobierania;
                 if (bledyPobierania != "")
                 {
                     throw new Exception("Nie udało się pobrać niektórych pakietów podmiotu nexo: " + bledyPobierania + "\n\nSprawdź, czy program posiada dostęp do tej ścieżki i nie jest używany przez inny proces.");
                 }
 
-                if (Dostosowywacz2.BladDostosowywania == "" && bledyPobierania == "")
+                if (Dostosowywacz.BladDostosowywania == "" && bledyPobierania == "")
                 {
                     MessageBox.Show("Wygląda na to, że dostosowano poprawnie", "Dostosowano", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 else
                 {
-                    MessageBox.Show("Wystąpił błąd podczas dostosowywania: " + Dostosowywacz2.BladDostosowywania, "Błąd dostosowywania", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    MessageBox.Show("Wystąpił błąd podczas dostosowywania: " + Dostosowywacz.BladDostosowywania, "Błąd dostosowywania", MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
             }
             catch (Exception ex)

@@ -14,14 +14,14 @@ using System.Xml.Serialization;
 
 namespace NexoRachmistrzOpisyKPiR
 {
-    public static class Dostosowywacz2
+    public static class Dostosowywacz
     {
         private static SqlConnectionStringBuilder serverConnBuilder = new SqlConnectionStringBuilder();
         private static SqlConnection sqlConn = new SqlConnection();
         private static string NazwaPodmiotu = "";
         public static string BledyPobierania = "";
         public static string BladDostosowywania = "";
-        public static Dostosowywacz2.PostepPrac OnPostepPrac;
+        public static Dostosowywacz.PostepPrac OnPostepPrac;
         public static string PorzadanaWersja = "";
         public delegate void PostepPrac(int idx, int suma, string opisOperacji = null);
 

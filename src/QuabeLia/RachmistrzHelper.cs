@@ -227,7 +227,7 @@ namespace QuabeLia
             // LimitWynikowSlownika; matches beyond the first 300 from the query are never ranked.
             return ZapytaniePodmiotow(fraza)
                 .Select(p => new { p.Id, p.NIP, p.Sygnatura.PelnaSygnatura, p.NazwaSkrocona })
-                .Take(300)
+                .Take(LimitPobraniaSlownika)
                 .ToList()
                 .Select(p => new
                 {
@@ -253,7 +253,7 @@ namespace QuabeLia
 
             return zapytanie
                 .Select(a => new { a.Id, a.Symbol, a.Nazwa })
-                .Take(300)
+                .Take(LimitPobraniaSlownika)
                 .ToList()
                 .Select(a => new
                 {

@@ -137,7 +137,7 @@ namespace NexoRachmistrzOpisyKPiR
                 ? $"Podmiot: {NazwaPodmiotu} (operator {DanePolaczeniaZeStartu.LoginNexo})"
                 : "Podmiot: (Sfera nieuruchomiona)";
             txtLicencja.Text = UstawieniaGlobalne.Demo
-                ? $"Licencja: DEMO (operacje do {5} wpisów)"
+                ? $"Licencja: DEMO (operacje do {UstawieniaGlobalne.LimitWpisowDemo} wpisów)"
                 : $"Licencja: aktywna (NIP {NipLicencji})";
             txtLicencja.Foreground = UstawieniaGlobalne.Demo
                 ? UstawieniaGlobalne.KolorBledu
@@ -1070,7 +1070,7 @@ namespace NexoRachmistrzOpisyKPiR
 
             MessageBox.Show("Nie udało się potwierdzić licencji. Być może w trakcie działania programu licencja wygasła, " +
                             "nastąpił problem z połączeniem internetowym lub serwer licencji jest chwilowo niedostępny.\n\n" +
-                            $"Operacja zostanie wykonana w trybie demo (najwyżej {5} wpisów). " +
+                            $"Operacja zostanie wykonana w trybie demo (najwyżej {UstawieniaGlobalne.LimitWpisowDemo} wpisów). " +
                             "Jeżeli posiadasz aktywną licencję, sprawdź jej status w zakładce URUCHOM.",
                             "Licencja", MessageBoxButton.OK, MessageBoxImage.Warning);
             log.Loguj("Re-check licencji przed operacją nie powiódł się — operacja w trybie demo.", ERodzajInfo.Ostrzezenie);

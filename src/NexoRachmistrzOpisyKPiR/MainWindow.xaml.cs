@@ -34,8 +34,8 @@ namespace NexoRachmistrzOpisyKPiR
             _dostosuj = dostosuj;
             InicjalizujDostosowywacz();
 
-            labelWersjaZainstalowana.Content = "1.0.0";
-            expanderPolaczenieNexo.Header = "2. Połączenie z Rachmistrzem nexo PRO (od wersji 62)";
+            labelWersjaZainstalowana.Content = UstawieniaGlobalne.Wersja;
+            expanderPolaczenieNexo.Header = $"2. Połączenie z Rachmistrzem nexo PRO (od wersji {UstawieniaGlobalne.MinimalnaWersjaNexo})";
 
             try { hyperlinkPobierzWersje.NavigateUri = new Uri(UstawieniaGlobalne.LinkPobierz); } catch { }
             try { hyperlinkKup.NavigateUri = new Uri(UstawieniaGlobalne.LinkKup); } catch { }
@@ -856,7 +856,7 @@ namespace NexoRachmistrzOpisyKPiR
             await SprawdzLicencjeAsync(false);
             if (UstawieniaGlobalne.Demo && klik)
             {
-                if (MessageBox.Show("Brak ważnej licencji. Program zostanie uruchomiony w wersji demo (każda operacja masowa obejmie najwyżej 5 wpisów). Czy chcesz kontynuować?", "Czy uruchomić demo?", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+                if (MessageBox.Show($"Brak ważnej licencji. Program zostanie uruchomiony w wersji demo (każda operacja masowa obejmie najwyżej {UstawieniaGlobalne.LimitWpisowDemo} wpisów). Czy chcesz kontynuować?", "Czy uruchomić demo?", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 {
                     return;
                 }
@@ -947,18 +947,18 @@ namespace NexoRachmistrzOpisyKPiR
         private bool WersjaNexoWystarczajaca(string wersjaPodmiotu, bool klik)
         {
             int idxPierwszejKropki = wersjaPodmiotu.IndexOf('.');
-            // Only the part before the first dot is compared with 62; a version that cannot be
-            // parsed is allowed through rather than blocked.
-            if (!int.TryParse(idxPierwszejKropki > 0 ? wersjaPodmiotu.Substring(0, idxPierwszejKropki) : wersjaPodmiotu, out int wersjaPodmiotuGlawna) || wersjaPodmiotuGlawna >= 62)
+            // Only the part before the first dot is compared with MinimalnaWersjaNexo; a version that
+            // cannot be parsed is allowed through rather than blocked.
+            if (!int.TryParse(idxPierwszejKropki > 0 ? wersjaPodmiotu.Substring(0, idxPierwszejKropki) : wersjaPodmiotu, out int wersjaPodmiotuGlawna) || wersjaPodmiotuGlawna >= UstawieniaGlobalne.MinimalnaWersjaNexo)
             {
                 return true;
             }
 
-            log.Loguj($"Podmiot {PodmiotWybrany} ma nexo w wersji {wersjaPodmiotu}, a program wymaga nexo od wersji 62. Sfera nie została uruchomiona.", ERodzajInfo.Blad);
+            log.Loguj($"Podmiot {PodmiotWybrany} ma nexo w wersji {wersjaPodmiotu}, a program wymaga nexo od wersji {UstawieniaGlobalne.MinimalnaWersjaNexo}. Sfera nie została uruchomiona.", ERodzajInfo.Blad);
             if (klik)
             {
                 MessageBox.Show($"Wybrany podmiot ma nexo w wersji {wersjaPodmiotu}.\n\n" +
-                    "Program przeznaczony jest do współpracy z nexo w wersji od 62 " +
+                    $"Program przeznaczony jest do współpracy z nexo w wersji od {UstawieniaGlobalne.MinimalnaWersjaNexo} " +
                     "(jest budowany na bibliotekach tej wersji nexo). Należy zaktualizować nexo albo pobrać starszą wersję programu.", "Za stara wersja nexo", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             return false;

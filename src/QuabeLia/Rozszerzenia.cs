@@ -21,7 +21,7 @@ public static class Rozszerzenia
         StringBuilder builder = new StringBuilder();
         DopiszBledy(builder, (IBusinessObject)obiektBiznesowy);
         // Reference comparison skips the object itself so its errors are not appended twice.
-        foreach (var item in ((IGetUnitOfWork)obiektBiznesowy).UnitOfWork.Participants.OfType<IBusinessObject>().Where(bo => (object)bo != obiektBiznesowy))
+        foreach (var item in ((IGetUnitOfWork)obiektBiznesowy).UnitOfWork.Participants.OfType<IBusinessObject>().Where(bo => bo != obiektBiznesowy))
         {
             DopiszBledy(builder, item);
         }

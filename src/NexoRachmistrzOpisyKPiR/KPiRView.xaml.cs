@@ -49,10 +49,9 @@ namespace NexoRachmistrzOpisyKPiR
             panelUwagi.Helper = () => Rachmistrz;
 
             // Kolumny źródłowe / docelowe przenoszenia kwoty (numer pola KPiR + nazwa)
-            var pola = PolaKwotowe;
-            cbPoleKwota.ItemsSource = pola;
-            cbPoleZ.ItemsSource = pola;
-            cbPoleDo.ItemsSource = pola;
+            cbPoleKwota.ItemsSource = PolaKwotowe;
+            cbPoleZ.ItemsSource = PolaKwotowe;
+            cbPoleDo.ItemsSource = PolaKwotowe;
             cbPoleKwota.SelectedIndex = 0;
             cbPoleZ.SelectedIndex = 2;
             cbPoleDo.SelectedIndex = 3;
@@ -434,7 +433,7 @@ namespace NexoRachmistrzOpisyKPiR
         {
             string naglowek = col.Header?.ToString() ?? "";
             int p1 = naglowek.LastIndexOf('('), p2 = naglowek.LastIndexOf(')');
-            return p1 >= 0 && p2 > p1 && int.TryParse(naglowek.Substring(p1 + 1, p2 - p1 - 1), out var numer) ? numer : (int?)null;
+            return p1 >= 0 && p2 > p1 && int.TryParse(naglowek.Substring(p1 + 1, p2 - p1 - 1), out var numer) ? numer : null;
         }
 
         // ─── Kolumny: widoczność, kolejność, menu ────────────────────────────
@@ -665,7 +664,7 @@ namespace NexoRachmistrzOpisyKPiR
             // thousands separator and a decimal comma, such as "1.234,56", becomes "1.234.56" and
             // fails, giving null.
             return decimal.TryParse((tekst ?? "").Replace(" ", "").Replace(",", "."),
-                NumberStyles.Number, CultureInfo.InvariantCulture, out var k) ? (decimal?)k : null;
+                NumberStyles.Number, CultureInfo.InvariantCulture, out var k) ? k : null;
         }
 
         private void FiltrujIOdswiezGrid()

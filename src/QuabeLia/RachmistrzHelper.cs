@@ -116,7 +116,7 @@ namespace QuabeLia
 
         private static WpisKPiR MapujWpis(ZapisWKPiR zapis)
         {
-            var dokument = new WpisKPiR
+            var wpis = new WpisKPiR
             {
                 Typ = CzyPrzychod(zapis) ? EWpisKPiRType.Przychod : EWpisKPiRType.Koszt,
                 Id = zapis.Id,
@@ -145,7 +145,7 @@ namespace QuabeLia
             PodmiotHistoria? podmiot = PodmiotWpisu(zapis);
             if (podmiot != null)
             {
-                dokument.Podmiot = new PodmiotDTO
+                wpis.Podmiot = new PodmiotDTO
                 {
                     Id = podmiot.PodmiotDlaKtoregoHistoria?.Id ?? 0,
                     Nazwa = podmiot.NazwaSkrocona,
@@ -161,7 +161,7 @@ namespace QuabeLia
                 };
             }
 
-            return dokument;
+            return wpis;
         }
 
         private static bool CzyPrzychod(ZapisWKPiR zapis) =>
@@ -418,14 +418,14 @@ namespace QuabeLia
                     // Cancellation is checked per entry as well, so a batch can end part way;
                     // results already collected are kept and returned.
                     if (cancellationToken.IsCancellationRequested) break;
-                    WynikOperacji zapis = blad is null
+                    WynikOperacji wynik = blad is null
                         ? WykonajNaWpisie(wpisId, encje, operacja, wstepnie)
                         : new WynikOperacji { IdObiektu = wpisId, Status = false, Komunikat = $"Błąd odczytu wpisu z bazy: {blad}" };
-                    wyniki.Add(zapis);
+                    wyniki.Add(wynik);
                     // Progress is reported with the count of results so far, not the position in
                     // the input, which matches because exactly one result is added per processed
                     // id.
-                    raportujPostep?.Invoke(zapis, wyniki.Count, suma);
+                    raportujPostep?.Invoke(wynik, wyniki.Count, suma);
                 }
             }
 

@@ -1082,9 +1082,9 @@ namespace NexoRachmistrzOpisyKPiR
 
             bool byloZielony;
             // The first call for an expander also counts as a change.
-            bool zmianaStanowiska = !_statusExpanderow.TryGetValue(expander, out byloZielony) || byloZielony != zielony;
+            bool zmianaStanu = !_statusExpanderow.TryGetValue(expander, out byloZielony) || byloZielony != zielony;
             _statusExpanderow[expander] = zielony;
-            if (zmianaStanowiska)
+            if (zmianaStanu)
             {
                 // Green collapses, red expands, but only on a state change, so a section the user
                 // opened by hand stays open.

@@ -352,8 +352,8 @@ namespace NexoRachmistrzOpisyKPiR
                 p.GdyWartosc = tbWarunekTekst.Text;
                 // UstawGdyPozycjaGrupa is the only text condition that accepts an empty value;
                 // every other text condition needs non-whitespace input.
-                bool wymaganaPusta = p.Warunek == EParametryZmianOpisuWarunek.UstawGdyPozycjaGrupa;
-                return String.IsNullOrWhiteSpace(p.GdyWartosc) && !wymaganaPusta ? "Wpisz wartość warunku." : null;
+                bool dozwolonaPusta = p.Warunek == EParametryZmianOpisuWarunek.UstawGdyPozycjaGrupa;
+                return String.IsNullOrWhiteSpace(p.GdyWartosc) && !dozwolonaPusta ? "Wpisz wartość warunku." : null;
             }
             if (panel == panelWarunekKatKsiegowa)
             {
@@ -396,10 +396,10 @@ namespace NexoRachmistrzOpisyKPiR
         /// <summary>Opis parametrów masowej zmiany — do nagłówka okna postępu.</summary>
         public String OpisParametrow()
         {
-            String waruneczek = (cbWarunek.SelectedItem as ComboBoxItem)?.Content?.ToString();
+            String warunek = (cbWarunek.SelectedItem as ComboBoxItem)?.Content?.ToString();
             String operacja = (cbOperacja.SelectedItem as ComboBoxItem)?.Content?.ToString();
             String wartoscWarunku = WartoscWarunkuDoOpisu();
-            String opis = $"warunek: {waruneczek}{(wartoscWarunku is null ? "" : $" „{wartoscWarunku}”")}; operacja: {operacja}";
+            String opis = $"warunek: {warunek}{(wartoscWarunku is null ? "" : $" „{wartoscWarunku}”")}; operacja: {operacja}";
             if (OperacjaTag == nameof(EParametryZmianOpisuOperacja.Zamien))
                 opis += $"; szukany: „{tbSzukany.Text}”";
             // PobierzZUwag does not use the new text, so it is left out of the description.

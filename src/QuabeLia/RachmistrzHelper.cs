@@ -462,8 +462,8 @@ namespace QuabeLia
                 // The pre-check runs on the already-loaded read copy, so entries that would be
                 // skipped never open a business object; a non-null result ends processing of that
                 // entry.
-                WynikOperacji? polowicznie = wstepnie?.Invoke(zapis);
-                if (polowicznie is not null) return polowicznie;
+                WynikOperacji? wynikWstepny = wstepnie?.Invoke(zapis);
+                if (wynikWstepny is not null) return wynikWstepny;
 
                 using IZapisWKPiR bo = zapisyWKPiRManager.Znajdz(zapis);
                 // operacja gets both the business object and the read copy; changes must go
